@@ -160,6 +160,7 @@ internal sealed class ConnectionMonitorForm : Form
         base.OnLoad(e);
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -169,6 +170,7 @@ internal sealed class ConnectionMonitorForm : Form
         MaximizedBounds = Screen.FromControl(this).WorkingArea;
         NativeWindowTheme.FitExistingBounds(this, new(640, 380));
     }
+#endif
 
     protected override void WndProc(ref Message m)
     {
@@ -204,7 +206,7 @@ internal sealed class ConnectionMonitorForm : Form
             if (IsDisposed) return;
 
             summary.Text =
-                $"● Normal   {Tr("Offen", "Open")}: {status.Open}   {Tr("Neu / 60 s", "New / 60 s")}: {status.New60}   Peak: {status.Peak}";
+                $"● Normal   {Tr("Offen", "Open")}: {status.Open}   {Tr("Neu / 60 s", "New / 60 s")}: {status.NewOpen60s}   Peak: {status.PeakOpen}";
             summary.ForeColor = Green;
 
             var sb = new System.Text.StringBuilder();

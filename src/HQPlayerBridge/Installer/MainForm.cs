@@ -80,7 +80,7 @@ internal sealed class MainForm : Form
     {
         this.uninstallOnly = uninstallOnly;
         uiLanguage = LanguagePreference.Load();
-        managerMode = false;
+        managerMode = Program.IsManagerExecutable;
         // Snapshots and failures are marshalled back to this form through these callbacks. A
         // failed service read is shown as an Unknown state carrying the error text.
         managerRefresh = new ManagerRefreshController<ConnectionInspectorSnapshot>(
@@ -561,7 +561,7 @@ internal sealed class MainForm : Form
         // Live status for HQPlayer discovery. It stays blank when no discovery
         // message is pending.
         discoveryStatusLabel.BackColor = PanelBg;
-        admin.Text(discoveryStatusLabel, truncate: true);
+        admin.Text(discoveryStatusLabel, hideWhenEmpty: true);
         admin.Flow(discoverHqpButton, manualHqpButton);
 
         var inspector = Section("Connection Inspector", "Connection Inspector");
@@ -583,7 +583,7 @@ internal sealed class MainForm : Form
 
         var actions = Section("Aktionen", "Actions");
         status.BackColor = PanelBg;
-        actions.Text(status, truncate: true);
+        actions.Text(status, hideWhenEmpty: true);
         actions.Flow(startButton, stopButton, repairButton, rawDataButton, logButton,
             rankingLogButton, roonLogButton, versionButton, uninstallButton, closeButton);
         actions.Progress(progress);
@@ -707,6 +707,7 @@ internal sealed class MainForm : Form
         base.OnLoad(e);
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -720,6 +721,7 @@ internal sealed class MainForm : Form
             managerSurface?.InvalidateMetrics();
         }
     }
+#endif
 
     protected override void WndProc(ref Message m)
     {
@@ -1344,7 +1346,7 @@ internal sealed class MainForm : Form
             roonStatusLabel.ForeColor = TextMuted;
             return;
         }
-        if (display is ManagerRoonDisplayState.Standby or ManagerRoonDisplayState.Starting or ManagerRoonDisplayState.Idle)
+        if (display is ManagerRoonDisplayState.Standby or ManagerRoonDisplayState.Starting or ManagerRoonDisplayState.NotRequired)
         {
             if (display == ManagerRoonDisplayState.Standby)
                 Loc(roonStatusLabel, "○ Roon: Freigegeben · Power-Standby", "○ Roon: Enabled by preference · Power standby");
@@ -1606,7 +1608,7 @@ internal sealed class MainForm : Form
                 hqpTitleLabel.Text = string.IsNullOrWhiteSpace(r.Name) ? "HQPlayer" : r.Name;
                 hqpEndpointLabel.Text = r.Endpoint;
                 var hqState = ManagerStatusPresentation.ClassifyHqPlayer(m);
-                if (hqState is ManagerHqPlayerDisplayState.Standby or ManagerHqPlayerDisplayState.PowerOff)
+                if (hqState is ManagerHqPlayerDisplayState.Standby or ManagerHqPlayerDisplayState.Stopping)
                 {
                     // Both power-off states share one display state. The text tells "off" apart
                     // from a shutdown still in progress.
@@ -1658,8 +1660,8 @@ internal sealed class MainForm : Form
                 Loc(discoveryStatusLabel, discovery.De, discovery.En);
                 // The label is shown only when there is a discovery message to display.
                 discoveryStatusLabel.Visible = discovery.De.Length > 0;
-                discoveryStatusLabel.ForeColor = discovery.Kind is ManagerDiscoveryKind.NoDevice
-                    or ManagerDiscoveryKind.Failed ? Gold : TextMuted;
+                discoveryStatusLabel.ForeColor = discovery.Kind is ManagerDiscoveryKind.NoTarget
+                    or ManagerDiscoveryKind.Unconfirmed ? Gold : TextMuted;
                 // While a search is active or a selection is required, the status line mirrors the
                 // discovery text. discoveryWasActive remembers this, so exactly one final message
                 // is shown when the search ends.
@@ -1702,7 +1704,7 @@ internal sealed class MainForm : Form
     private void ManagerRefreshFailed(string target, Exception error)
     {
         if (IsDisposed || !target.Equals(serverIp.Text.Trim(), StringComparison.OrdinalIgnoreCase)) return;
-        using var _ = managerSurface?.BatchUpdate();
+        using var batch = managerSurface?.BatchUpdate();
         var previouslyConfirmed = bridgeApiConfirmed;
         bridgeApiConfirmed = false;
         Program.StartupTiming?.Mark("first-manager-snapshot-error", fromProcessStart: true);

@@ -43,7 +43,7 @@ sealed class ManagerStartupTiming
         Mark("managed-entry");
     }
 
-    internal void Mark(string name, bool flush = false)
+    internal void Mark(string name, bool fromProcessStart = false)
     {
         lock (gate)
         {
@@ -62,7 +62,7 @@ sealed class ManagerStartupTiming
             // only the layout passes before the first snapshot was applied.
             if (name == "first-manager-snapshot-applied")
                 startupLayoutComplete = true;
-            if (!flush)
+            if (!fromProcessStart)
                 return;
             flushPending = true;
             if (writing)
@@ -251,7 +251,11 @@ static class ManagerStatusPresentation
 static class Program
 {
     internal const string Version = "5.0.3";
+#if MANAGER
+    internal const bool IsManagerExecutable = true;
+#else
     internal const bool IsManagerExecutable = false;
+#endif
     internal const string ProductName = "LanlaRia HQPlayer Bridge";
     internal static ManagerStartupTiming? StartupTiming { get; private set; }
     private static string SanitizeFileName(string value)
@@ -270,18 +274,38 @@ static class Program
 
     internal const string DiscoveryHost = "welletia-hqplayer-bridge.local";
 
+#if MONO
+    // Mono has no Windows folders: the variables Windows sets for them (%ProgramFiles%, %ProgramData%) are
+    // read first, so the Setup, the Manager and the Bridge agree on absolute folders.
+    private static string WindowsFolder(string variable, Environment.SpecialFolder folder, string fallback) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? value
+            : Environment.GetFolderPath(folder) is { Length: > 0 } path ? path : fallback;
+    internal static readonly string InstallDir =
+        Path.Combine(WindowsFolder("ProgramFiles", Environment.SpecialFolder.ProgramFiles, "/opt"),
+                     "LanlaRia HQPlayer Bridge");
+    internal static readonly string DataDir =
+        Path.Combine(WindowsFolder("ProgramData", Environment.SpecialFolder.CommonApplicationData, "/usr/share"),
+                     "LanlaRia HQPlayer Bridge");
+#else
     internal static readonly string InstallDir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                      "LanlaRia HQPlayer Bridge");
     internal static readonly string DataDir =
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                      "LanlaRia HQPlayer Bridge");
+#endif
     internal static readonly string BridgeExe = Path.Combine(InstallDir, "LanlaRiaHQPlayerBridge.exe");
     internal static readonly string ManagerExe = Path.Combine(InstallDir, "LanlaRia-HQPlayer-Bridge-Manager.exe");
     internal static readonly string SetupExe = Path.Combine(InstallDir, "LanlaRia-HQPlayer-Bridge-Setup.exe");
     internal static readonly string TrayExe = Path.Combine(InstallDir, "LanlaRia-HQPlayer-Bridge-Tray.exe");
+#if MONO
+    internal static readonly string CommonProgramsDir = Path.Combine(
+        WindowsFolder("ProgramData", Environment.SpecialFolder.CommonApplicationData, "/usr/share"),
+        "Microsoft", "Windows", "Start Menu", "Programs");
+#else
     internal static readonly string CommonProgramsDir =
         Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
+#endif
     internal static readonly string StartMenuDir = Path.Combine(CommonProgramsDir, "LanlaRia");
     internal static readonly string StartMenuShortcut =
         Path.Combine(StartMenuDir, "LanlaRia HQPlayer Bridge Manager.lnk");
@@ -310,6 +334,15 @@ static class Program
     static void Main(string[] args)
     {
         ApplicationConfiguration.Initialize();
+        if (IsManagerExecutable)
+        {
+            using (var process = Process.GetCurrentProcess())
+                StartupTiming = new ManagerStartupTiming(
+                    Path.Combine(Path.GetTempPath(), "LanlaRia-HQPlayer-Bridge", "manager-startup-timing.json"),
+                    Version, process.StartTime.ToUniversalTime());
+            Application.Run(new MainForm(false));
+            return;
+        }
 
         // When started from the install folder, setup relaunches a temporary copy with the same
         // arguments and exits, so the installed files are not locked by this process while it
