@@ -385,7 +385,7 @@ static class Bridge
 
     static (int, string, string) SetFlag(JsonObject? body, string key, Action<bool>? after = null)
     {
-        if (BodyFlag(body, "enabled") is not { } enabled) return Error(400, "body must be {\"enabled\":true|false}");
+        if (BodyFlag(body, "enabled") is not { } enabled) return Error(400, "body needs a boolean enabled");
         UpdateConfig(c => c[key] = enabled);
         after?.Invoke(enabled);
         return Ok();
@@ -410,7 +410,7 @@ static class Bridge
                 case ("GET", "/api/connection-inspector"):
                     return Json(200, Snapshot(config, manager: false, connections: !query.Split('&').Contains("connections=false")));
                 case ("POST", "/api/ui-language"):
-                    if (UiLanguageFile.Normalize(BodyText(body, "locale")) is not { } locale) return Error(400, "locale must be \"de\" or \"en\"");
+                    if (UiLanguageFile.Normalize(BodyText(body, "locale")) is not { } locale) return Error(400, "locale must be de or en");
                     UiLanguageFile.Write(DataDir, new UiLanguagePreference(locale, (UiLanguageFile.Read(DataDir)?.Revision ?? 0) + 1));
                     UpdateConfig(c => c["UiLanguage"] = locale);
                     return Ok();
@@ -428,7 +428,7 @@ static class Bridge
                     });
                 case ("POST", "/api/connection-inspector/settings"):
                     if (BodyFlag(body, "enabled") is not { } inspector || BodyFlag(body, "logEnabled") is not { } inspectorLog)
-                        return Error(400, "body must be {\"enabled\":bool,\"logEnabled\":bool}");
+                        return Error(400, "body needs booleans enabled and logEnabled");
                     UpdateConfig(c =>
                     {
                         c["ConnectionInspectorEnabled"] = inspector;

@@ -47,6 +47,7 @@ static class Program
         }
     }
 
+    /// <summary>One request per connection (Connection: close); the process ends after answering /api/shutdown.</summary>
     static void Serve(TcpClient client, X509Certificate2 cert)
     {
         var conn = Bridge.Opened(client.Client.RemoteEndPoint?.ToString() ?? "");
@@ -56,39 +57,29 @@ static class Program
             client.ReceiveTimeout = client.SendTimeout = 15000;
             using var ssl = new SslStream(new CountingStream(client.GetStream(), conn), false);
             ssl.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
-            var request = ReadRequest(ssl);
-            if (request is null) return;
-            var (method, target, body) = request.Value;
-            var query = target.Contains('?') ? target.Substring(target.IndexOf('?') + 1) : "";
-            var path = target.Split('?')[0];
+            if (ReadRequest(ssl) is not { } request) return;
+            var path = request.Target.Split('?')[0];
+            var query = request.Target.Substring(path.Length).TrimStart('?');
             conn.Reason = path;
-            var (code, type, text) = Bridge.Handle(method, path, query, body, ref shutdown);
+            var (code, type, text) = Bridge.Handle(request.Method, path, query, request.Body, ref shutdown);
             var payload = Encoding.UTF8.GetBytes(text);
-            var head = $"HTTP/1.1 {code} {Phrase(code)}\r\nContent-Type: {type}; charset=utf-8\r\n" +
-                       $"Content-Length: {payload.Length}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n";
-            var headBytes = Encoding.ASCII.GetBytes(head);
-            ssl.Write(headBytes, 0, headBytes.Length);
+            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {code} {Phrase(code)}\r\nContent-Type: {type}; charset=utf-8\r\n" +
+                $"Content-Length: {payload.Length}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
+            ssl.Write(head, 0, head.Length);
             ssl.Write(payload, 0, payload.Length);
             ssl.Flush();
-            Bridge.Requested(method, path, code);
+            Bridge.Requested(request.Method, path, code);
         }
         catch (Exception error) when (error is IOException or AuthenticationException or SocketException or ObjectDisposedException)
         {
             Console.Error.WriteLine($"connection {conn.Id} from {conn.Remote}: {error.Message}");
         }
-        catch (Exception error)
-        {
-            Console.Error.WriteLine($"connection {conn.Id}: {error}");
-        }
+        catch (Exception error) { Console.Error.WriteLine($"connection {conn.Id}: {error}"); }
         finally
         {
             client.Close();
             Bridge.Closed(conn);
-            if (shutdown)
-            {
-                Console.WriteLine("Shutdown requested through /api/shutdown.");
-                Environment.Exit(0);
-            }
+            if (shutdown) { Console.WriteLine("Shutdown requested through /api/shutdown."); Environment.Exit(0); }
         }
     }
 
@@ -100,31 +91,21 @@ static class Program
         int headEnd;
         while ((headEnd = IndexOfBlankLine(data.GetBuffer(), (int)data.Length)) < 0)
         {
-            if (data.Length > 65536) throw new IOException("request head too large");
-            var n = stream.Read(chunk, 0, chunk.Length);
+            var n = data.Length > 65536 ? throw new IOException("request head too large") : stream.Read(chunk, 0, chunk.Length);
             if (n <= 0) return null;
             data.Write(chunk, 0, n);
         }
-        var lines = Encoding.ASCII.GetString(data.GetBuffer(), 0, headEnd).Split(new[] { "\r\n" }, StringSplitOptions.None);
+        var lines = Encoding.ASCII.GetString(data.GetBuffer(), 0, headEnd).Split(["\r\n"], StringSplitOptions.None);
         var start = lines[0].Split(' ');
-        if (start.Length < 2) throw new IOException("malformed request line");
-        var length = 0;
-        foreach (var line in lines.Skip(1))
-        {
-            var colon = line.IndexOf(':');
-            if (colon > 0 && line.Substring(0, colon).Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-                length = int.Parse(line.Substring(colon + 1).Trim());
-        }
+        if (start.Length < 3) throw new IOException("malformed request line");
+        var length = lines.Skip(1).Select(l => l.Split([':'], 2)).Where(h => h.Length == 2 && h[0].Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+            .Select(h => int.Parse(h[1].Trim())).FirstOrDefault();
         if (length is < 0 or > 1 << 20) throw new IOException("bad Content-Length");
         var body = new byte[length];
         var have = Math.Min(length, (int)data.Length - headEnd - 4);
         Array.Copy(data.GetBuffer(), headEnd + 4, body, 0, have);
-        while (have < length)
-        {
-            var n = stream.Read(body, have, length - have);
-            if (n <= 0) throw new IOException("body ended early");
-            have += n;
-        }
+        for (int n; have < length; have += n)
+            if ((n = stream.Read(body, have, length - have)) <= 0) throw new IOException("body ended early");
         return (start[0].ToUpperInvariant(), start[1], Encoding.UTF8.GetString(body));
     }
 
@@ -141,7 +122,7 @@ static class Program
     };
 }
 
-/// <summary>Counts the raw bytes of a connection for the inspector's rx/tx figures.</summary>
+/// <summary>Counts a connection's raw bytes for the inspector (async calls reach Read/Write through Stream's defaults).</summary>
 sealed class CountingStream(Stream inner, Conn conn) : Stream
 {
     public override bool CanRead => true;
@@ -152,33 +133,17 @@ sealed class CountingStream(Stream inner, Conn conn) : Stream
     public override void Flush() => inner.Flush();
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
     public override void SetLength(long value) => throw new NotSupportedException();
-
     public override int Read(byte[] buffer, int offset, int count)
     {
         var n = inner.Read(buffer, offset, count);
         Interlocked.Add(ref conn.Rx, n);
         return n;
     }
-
     public override void Write(byte[] buffer, int offset, int count)
     {
         inner.Write(buffer, offset, count);
         Interlocked.Add(ref conn.Tx, count);
     }
-
-    public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token)
-    {
-        var n = await inner.ReadAsync(buffer, offset, count, token).ConfigureAwait(false);
-        Interlocked.Add(ref conn.Rx, n);
-        return n;
-    }
-
-    public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken token)
-    {
-        await inner.WriteAsync(buffer, offset, count, token).ConfigureAwait(false);
-        Interlocked.Add(ref conn.Tx, count);
-    }
-
     protected override void Dispose(bool disposing)
     {
         if (disposing) inner.Dispose();

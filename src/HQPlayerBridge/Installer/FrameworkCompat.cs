@@ -56,5 +56,25 @@ internal static class MonoDpi
             SystemInformation.VerticalScrollBarWidth * dpi / ScreenDpi.Value;
     }
 }
+
+/// <summary>
+/// Process.Start for MainForm: Mono's shell execute runs programs but does not open documents, so a
+/// document goes to xdg-open, the desktop's opener.
+/// </summary>
+internal static class MonoShell
+{
+    internal static System.Diagnostics.Process? Start(System.Diagnostics.ProcessStartInfo info)
+    {
+        if (info.UseShellExecute && !info.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+        {
+            var open = new System.Diagnostics.ProcessStartInfo("xdg-open") { UseShellExecute = false };
+            open.ArgumentList.Add(info.FileName);
+            info = open;
+        }
+        return System.Diagnostics.Process.Start(info);
+    }
+
+    internal static System.Diagnostics.Process GetCurrentProcess() => System.Diagnostics.Process.GetCurrentProcess();
+}
 #endif
 #endif

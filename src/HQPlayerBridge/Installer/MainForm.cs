@@ -3,6 +3,10 @@ using System.Text.Json;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using LanlaRia.Shared;
+#if MONO
+// Mono's shell execute does not hand documents to the desktop's opener; MonoShell does.
+using Process = LanlaRia.HQPlayerBridge.Installer.MonoShell;
+#endif
 
 namespace LanlaRia.HQPlayerBridge.Installer;
 
