@@ -24,30 +24,31 @@ static class Bridge
         Environment.GetEnvironmentVariable("ProgramData") is { Length: > 0 } programData
             ? programData : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "LanlaRia HQPlayer Bridge");
-    static readonly string ConfigPath = Path.Combine(DataDir, "config.json");
-    static readonly string LogDir = Path.Combine(DataDir, "logs");
+    static readonly string ConfigPath = Path.Combine(DataDir, "config.json"), LogDir = Path.Combine(DataDir, "logs");
     static readonly string InstanceId = Guid.NewGuid().ToString();
     static readonly DateTime StartedUtc = DateTime.UtcNow;
-    static readonly object Gate = new(), ConfigGate = new(), LogGate = new();
+    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+    static readonly StringComparer NoCase = StringComparer.OrdinalIgnoreCase;
 
-    // In-memory state (guarded by Gate).
+    // In-memory state, guarded by Gate: HQPlayer choices, probe results, discovery, connections, revisions.
+    static readonly object Gate = new(), ConfigGate = new(), LogGate = new();
     static readonly List<Choice> Choices = [];
     static readonly Dictionary<long, Conn> Open = [];
     static readonly List<DateTime> RecentOpens = [];
-    static readonly Dictionary<string, bool> Health = new(StringComparer.OrdinalIgnoreCase);
-    static string? activeId, lastPower, lastRoon, lastRuntime;
+    static readonly Dictionary<string, bool> Health = new(NoCase);
+    static string? activeId, lastPower, lastRoon, lastRuntime, lastConfigError;
     static string observationHost = "";
     static DateTime? observedUtc, discoveryStartedUtc, discoveryFinishedUtc;
     static bool searching;
     static long nextConnId, peakOpen, totalOpened, requests, discoveryRuns, powerRevision, roonRevision, runtimeRevision, sample;
 
-    // ---- config.json (JsonNode, so keys this stand-in does not know stay) ----
+    // ---- config.json, edited through JsonNode so keys this stand-in does not know stay ----
     public static JsonObject ReadConfig(bool forWrite = false)
     {
         try { return File.Exists(ConfigPath) ? JsonNode.Parse(File.ReadAllText(ConfigPath)) as JsonObject ?? [] : []; }
         catch (Exception error) when (!forWrite && error is JsonException or IOException)
         {
-            Console.Error.WriteLine("config.json unreadable: " + error.Message);
+            if (error.Message != lastConfigError) Console.Error.WriteLine("config.json unreadable: " + (lastConfigError = error.Message));
             return [];
         }
     }
@@ -56,11 +57,11 @@ static class Bridge
     {
         lock (ConfigGate)
         {
-            var config = ReadConfig(forWrite: true);
+            var config = ReadConfig(forWrite: true); // a malformed file fails the request instead of being replaced
             change(config);
             Directory.CreateDirectory(DataDir);
             var transient = ConfigPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            File.WriteAllText(transient, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
+            File.WriteAllText(transient, config.ToJsonString(Indented), new UTF8Encoding(false));
             File.Move(transient, ConfigPath, overwrite: true);
         }
     }
@@ -79,8 +80,9 @@ static class Bridge
     static bool RoonLog(JsonObject c) => Flag(c, "RoonLogEnabled", true);
     static bool InspectorOn(JsonObject c) => Flag(c, "ConnectionInspectorEnabled", true);
     static bool InspectorLog(JsonObject c) => Flag(c, "ConnectionInspectorLogEnabled", true);
+    static string RoonPhase(JsonObject c) => RoonOn(c) && PowerOn(c) ? "searching" : "disabled";
 
-    // ---- logs under DataDir/logs ----
+    // ---- logs under DataDir/logs (each kept below 1 MiB, the previous part as *.log.1) ----
     static void Log(string file, string line)
     {
         try
@@ -106,14 +108,13 @@ static class Bridge
         return text.Length > 0 ? text : $"(empty) No {what} entries yet; the {what} log is {(enabled ? "on" : "off")}.\n";
     }
 
-    // ---- connection tracking ----
+    // ---- lifetime and connection tracking ----
     public static void Start()
     {
         var config = ReadConfig();
         Observe(config);
         if (RoonLog(config)) Log("roon.log", $"bridge stand-in {Version} started (instance {InstanceId})");
-        new Thread(() => { while (true) { Thread.Sleep(5000); Tick(); } }) { IsBackground = true }.Start();
-        Tick();
+        new Thread(() => { while (true) { Tick(); Thread.Sleep(5000); } }) { IsBackground = true }.Start();
     }
 
     public static Conn Opened(string remote)
@@ -121,8 +122,7 @@ static class Bridge
         Conn conn;
         lock (Gate)
         {
-            conn = new Conn { Id = ++nextConnId, Remote = remote };
-            Open[conn.Id] = conn;
+            Open[++nextConnId] = conn = new Conn { Id = nextConnId, Remote = remote };
             RecentOpens.Add(conn.OpenedUtc);
             totalOpened++;
             peakOpen = Math.Max(peakOpen, Open.Count);
@@ -136,7 +136,7 @@ static class Bridge
         lock (Gate) Open.Remove(conn.Id);
         if (InspectorLog(ReadConfig()))
             Log("connections.log", $"close #{conn.Id} {conn.Reason} rx={Interlocked.Read(ref conn.Rx)} tx={Interlocked.Read(ref conn.Tx)} " +
-                                   $"after {(DateTime.UtcNow - conn.OpenedUtc).TotalMilliseconds:0} ms");
+                $"after {(DateTime.UtcNow - conn.OpenedUtc).TotalMilliseconds:0} ms");
     }
 
     public static void Requested(string method, string path, int code)
@@ -145,7 +145,7 @@ static class Bridge
         if (DiagnosticLog(ReadConfig())) Log("diagnostic.log", $"{method} {path} -> {code}");
     }
 
-    // ---- HQPlayer probing and discovery (no HQPlayer here: a TCP connect on port 4321) ----
+    // ---- HQPlayer: no HQPlayer here, so "reachable" means a TCP connect to port 4321 within 1 s ----
     static async Task<bool> ProbeAsync(string host)
     {
         using var tcp = new TcpClient();
@@ -165,21 +165,18 @@ static class Bridge
         {
             var now = DateTime.UtcNow;
             Health[host] = reachable;
-            foreach (var choice in Choices.Where(c => c.Address.Equals(host, StringComparison.OrdinalIgnoreCase)))
-            {
-                choice.Reachable = reachable;
-                if (reachable) choice.LastSeenUtc = now;
-            }
-            if (host.Equals(Target(config).Host, StringComparison.OrdinalIgnoreCase))
+            foreach (var choice in Choices.Where(c => NoCase.Equals(c.Address, host)))
+                (choice.Reachable, choice.LastSeenUtc) = (reachable, reachable ? now : choice.LastSeenUtc);
+            if (NoCase.Equals(host, Target(config).Host))
             {
                 sample++;
-                if (reachable) { observationHost = host; observedUtc = now; }
+                if (reachable) (observationHost, observedUtc) = (host, now);
             }
         }
         Observe(config);
     }
 
-    /// <summary>Probes the active HQPlayer every few seconds while power is on.</summary>
+    /// <summary>Probes the targeted HQPlayer every 5 s while power is on.</summary>
     static void Tick()
     {
         var config = ReadConfig();
@@ -195,9 +192,8 @@ static class Bridge
         lock (Gate)
         {
             if (searching) return;
-            searching = true;
+            (searching, discoveryStartedUtc) = (true, DateTime.UtcNow);
             discoveryRuns++;
-            discoveryStartedUtc = DateTime.UtcNow;
             hosts = ["127.0.0.1", .. Choices.Where(c => c.Id.StartsWith("manual:")).Select(c => c.Address)];
         }
         Ranking($"discovery #{discoveryRuns} started: probing {string.Join(", ", hosts)} on port {HqPort}");
@@ -206,8 +202,7 @@ static class Bridge
             try
             {
                 var pause = Task.Delay(2000);
-                var found = await Task.WhenAll(hosts.Distinct(StringComparer.OrdinalIgnoreCase)
-                    .Select(async host => (host, reachable: await ProbeAsync(host))));
+                var found = await Task.WhenAll(hosts.Distinct(NoCase).Select(async host => (host, reachable: await ProbeAsync(host))));
                 await pause;
                 lock (Gate)
                     if (found.Any(f => f.host == "127.0.0.1" && f.reachable) && !Choices.Any(c => c.Address == "127.0.0.1"))
@@ -220,32 +215,30 @@ static class Bridge
             }
             finally
             {
-                lock (Gate) { searching = false; discoveryFinishedUtc = DateTime.UtcNow; }
+                lock (Gate) (searching, discoveryFinishedUtc) = (false, DateTime.UtcNow);
                 Ranking("discovery finished");
                 Observe(ReadConfig());
             }
         });
     }
 
-    static bool IsLocal(string host) =>
-        host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip);
+    static bool IsLocal(string host) => NoCase.Equals(host, "localhost") || IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip);
 
-    /// <summary>The HQPlayer the Bridge targets: the active choice while config still names it, else config. Call under Gate.</summary>
+    /// <summary>The targeted HQPlayer: config names it; the active choice is the one with that address. Call under Gate.</summary>
     static (string Host, string Name, bool Local) Target(JsonObject config)
     {
         var local = Flag(config, "HqPlayerLocal", false);
         var host = Str(config, "HqPlayerHost").Trim();
         if (host.Length == 0 && local) host = "127.0.0.1";
         var active = Choices.FirstOrDefault(c => c.Id == activeId);
-        if (active is not null && (active.Address.Equals(host, StringComparison.OrdinalIgnoreCase) || active.Local && local))
-            return (active.Address, active.Name, active.Local);
-        activeId = null; // the Setup pointed config elsewhere
-        return (host, "", local || host.Length > 0 && IsLocal(host));
+        if (active is not null && (NoCase.Equals(active.Address, host) || active.Local && local)) return (active.Address, active.Name, active.Local);
+        // The Setup pointed config elsewhere: a known choice with that address becomes the active one.
+        active = host.Length > 0 ? Choices.FirstOrDefault(c => NoCase.Equals(c.Address, host)) : null;
+        activeId = active?.Id;
+        return active is not null ? (active.Address, active.Name, active.Local) : (host, "", local || host.Length > 0 && IsLocal(host));
     }
 
     // ---- snapshots ----
-    static string RoonPhase(JsonObject c) => RoonOn(c) && PowerOn(c) ? "searching" : "disabled";
-
     /// <summary>Bumps revisions when power, Roon or runtime state change, and logs the power/Roon decisions.</summary>
     static void Observe(JsonObject config)
     {
@@ -254,11 +247,11 @@ static class Bridge
         {
             var power = PowerOn(config) ? "on" : "off";
             var roon = $"phase={RoonPhase(config)} effectiveEnabled={RoonOn(config) && PowerOn(config)} (RoonEnabled={RoonOn(config)}, power {power})";
-            var runtime = BuildRuntime(config);
-            var runtimeKey = $"{runtime.Host}|{runtime.HealthConnected}|{runtime.SearchActive}|{runtime.SelectionRequired}|{runtime.ObservedUtc:O}";
+            var r = BuildRuntime(config);
+            var runtime = $"{r.Host}|{r.HealthConnected}|{r.SearchActive}|{r.SelectionRequired}|{r.ObservedUtc:O}";
             if (power != lastPower) { powerRevision++; lines.Add($"power {power} (PowerEnabled={PowerOn(config)})"); lastPower = power; }
-            if (roon != lastRoon) { roonRevision++; lines.Add("roon " + roon + ": no Roon core here"); lastRoon = roon; }
-            if (runtimeKey != lastRuntime) { runtimeRevision++; lastRuntime = runtimeKey; }
+            if (roon != lastRoon) { roonRevision++; lines.Add($"roon {roon}: no Roon core here"); lastRoon = roon; }
+            if (runtime != lastRuntime) { runtimeRevision++; lastRuntime = runtime; }
         }
         if (RoonLog(config)) foreach (var line in lines) Log("roon.log", line);
     }
@@ -270,10 +263,8 @@ static class Bridge
         return new ManagerRuntimeStatus
         {
             Host = host, ResolvedAddress = host, Port = HqPort, Endpoint = host.Length > 0 ? $"{host}:{HqPort}" : "", Name = name, Local = local,
-            HealthConnected = health,
-            ConnectionState = health switch { true => "connected", false => "disconnected", _ => "idle" },
-            SearchActive = searching,
-            SelectionRequired = activeId is null && Choices.Count(c => c.Reachable) > 1,
+            HealthConnected = health, ConnectionState = health switch { true => "connected", false => "disconnected", _ => "idle" },
+            SearchActive = searching, SelectionRequired = activeId is null && Choices.Count(c => c.Reachable) > 1,
             Available = health == true, ObservationHost = observationHost, ObservedUtc = observedUtc,
             Source = "standin", Revision = runtimeRevision, Sample = sample, PushConnected = false, PushError = "",
         };
@@ -283,6 +274,7 @@ static class Bridge
     {
         Observe(config);
         var locale = UiLanguageFile.Read(DataDir);
+        var power = PowerOn(config);
         lock (Gate)
         {
             var now = DateTime.UtcNow;
@@ -290,10 +282,8 @@ static class Bridge
             var entries = Open.Values.Select(c => new ConnectionInspectorEntrySnapshot
             {
                 Id = c.Id, Target = "manager-api", Owner = "https", Reason = c.Reason, Remote = c.Remote, OpenedUtc = c.OpenedUtc,
-                AgeSeconds = (int)(now - c.OpenedUtc).TotalSeconds, ExpectedLongLived = false,
-                RxBytes = Interlocked.Read(ref c.Rx), TxBytes = Interlocked.Read(ref c.Tx),
+                AgeSeconds = (int)(now - c.OpenedUtc).TotalSeconds, ExpectedLongLived = false, RxBytes = Interlocked.Read(ref c.Rx), TxBytes = Interlocked.Read(ref c.Tx),
             }).ToArray();
-            var power = PowerOn(config);
             return new ConnectionInspectorSnapshot
             {
                 Enabled = InspectorOn(config), LogEnabled = InspectorLog(config), TrafficEnabled = InspectorOn(config), Status = "normal",
@@ -305,14 +295,13 @@ static class Bridge
                 Connections = connections ? entries : [],
                 Manager = !manager ? null : new ManagerStatusSnapshot
                 {
-                    ServerInstanceId = InstanceId, Version = Version, CapturedUtc = now,
+                    ServerInstanceId = InstanceId, Version = Version, CapturedUtc = now, Runtime = BuildRuntime(config), LocalePreference = locale,
                     Power = new ManagerPowerStatus
                     {
                         DesiredEnabled = power, Enabled = power, State = power ? "on" : "off", Transitioning = false, Revision = powerRevision,
                         Reason = "", RestorePending = false, MonitorViewEnabled = Flag(config, "MonitorEnabled", true),
                         ObservationRequired = false, ObservationRunning = false, RoonRequired = RoonOn(config),
                     },
-                    Runtime = BuildRuntime(config),
                     Config = new ManagerConfiguration
                     {
                         RoonDesiredEnabled = RoonOn(config),
@@ -328,7 +317,6 @@ static class Bridge
                         Id = c.Id, Name = c.Name, Address = c.Address, Port = HqPort, Local = c.Local, Reachable = c.Reachable,
                         Active = c.Id == activeId, LastSeenUtc = c.LastSeenUtc,
                     }).ToArray(),
-                    LocalePreference = locale,
                 },
             };
         }
@@ -342,12 +330,10 @@ static class Bridge
                      "ConnectionInspectorLogEnabled", "ConnectionInspectorUserConfigured", "UiLanguage" })
             if (config.ContainsKey(key)) subset[key] = config[key]?.DeepClone();
         lock (Gate)
-        {
-            var raw = new JsonObject
+            return new JsonObject
             {
-                ["standIn"] = true, ["version"] = Version, ["instanceId"] = InstanceId, ["pid"] = Environment.ProcessId,
-                ["dataDir"] = DataDir, ["startedUtc"] = StartedUtc, ["uptimeSeconds"] = (long)(DateTime.UtcNow - StartedUtc).TotalSeconds,
-                ["config"] = subset,
+                ["standIn"] = true, ["version"] = Version, ["instanceId"] = InstanceId, ["pid"] = Environment.ProcessId, ["dataDir"] = DataDir,
+                ["startedUtc"] = StartedUtc, ["uptimeSeconds"] = (long)(DateTime.UtcNow - StartedUtc).TotalSeconds, ["config"] = subset,
                 ["activeChoiceId"] = activeId,
                 ["choices"] = JsonSerializer.SerializeToNode(Choices.Select(c => new { c.Id, c.Name, c.Address, c.Local, c.Reachable, c.LastSeenUtc })),
                 ["health"] = JsonSerializer.SerializeToNode(Health),
@@ -360,9 +346,7 @@ static class Bridge
                     ["requests"] = Interlocked.Read(ref requests), ["openConnections"] = Open.Count, ["peakOpen"] = peakOpen, ["totalOpened"] = totalOpened,
                     ["powerRevision"] = powerRevision, ["roonRevision"] = roonRevision, ["runtimeRevision"] = runtimeRevision, ["runtimeSample"] = sample,
                 },
-            };
-            return raw.ToJsonString(new JsonSerializerOptions { WriteIndented = true }) + "\n";
-        }
+            }.ToJsonString(Indented) + "\n";
     }
 
     // ---- the API ----
@@ -376,12 +360,9 @@ static class Bridge
     static (int, string, string) Json(int code, object value) => (code, "application/json", JsonSerializer.Serialize(value));
     static (int, string, string) Ok() => Json(200, new { ok = true });
     static (int, string, string) Error(int code, string message) => Json(code, new { error = message });
-
-    static bool? BodyFlag(JsonObject? body, string key) =>
-        body?[key] is JsonValue value && value.TryGetValue<bool>(out var flag) ? flag : null;
-
-    static string? BodyText(JsonObject? body, string key) =>
-        body?[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
+    static (int, string, string) Text(string text) => (200, "text/plain", text);
+    static bool? BodyFlag(JsonObject? body, string key) => body?[key] is JsonValue v && v.TryGetValue<bool>(out var flag) ? flag : null;
+    static string? BodyText(JsonObject? body, string key) => body?[key] is JsonValue v && v.TryGetValue<string>(out var text) ? text : null;
 
     static (int, string, string) SetFlag(JsonObject? body, string key, Action<bool>? after = null)
     {
@@ -405,8 +386,7 @@ static class Bridge
             }
             switch (method, path)
             {
-                case ("GET", "/api/status"):
-                    return Json(200, Snapshot(config, manager: true, connections: true));
+                case ("GET", "/api/status"): return Json(200, Snapshot(config, manager: true, connections: true));
                 case ("GET", "/api/connection-inspector"):
                     return Json(200, Snapshot(config, manager: false, connections: !query.Split('&').Contains("connections=false")));
                 case ("POST", "/api/ui-language"):
@@ -414,12 +394,9 @@ static class Bridge
                     UiLanguageFile.Write(DataDir, new UiLanguagePreference(locale, (UiLanguageFile.Read(DataDir)?.Revision ?? 0) + 1));
                     UpdateConfig(c => c["UiLanguage"] = locale);
                     return Ok();
-                case ("POST", "/api/diagnostic-log/enabled"):
-                    return SetFlag(body, "DiagnosticLogEnabled");
-                case ("POST", "/api/ranking/log/enabled"):
-                    return SetFlag(body, "RankingLogEnabled");
-                case ("POST", "/api/roon/log/enabled"):
-                    return SetFlag(body, "RoonLogEnabled", on => { if (on) Log("roon.log", "roon log enabled"); });
+                case ("POST", "/api/diagnostic-log/enabled"): return SetFlag(body, "DiagnosticLogEnabled");
+                case ("POST", "/api/ranking/log/enabled"): return SetFlag(body, "RankingLogEnabled");
+                case ("POST", "/api/roon/log/enabled"): return SetFlag(body, "RoonLogEnabled", on => { if (on) Log("roon.log", "roon log enabled"); });
                 case ("POST", "/api/roon/settings"):
                     return SetFlag(body, "RoonEnabled", on =>
                     {
@@ -429,12 +406,8 @@ static class Bridge
                 case ("POST", "/api/connection-inspector/settings"):
                     if (BodyFlag(body, "enabled") is not { } inspector || BodyFlag(body, "logEnabled") is not { } inspectorLog)
                         return Error(400, "body needs booleans enabled and logEnabled");
-                    UpdateConfig(c =>
-                    {
-                        c["ConnectionInspectorEnabled"] = inspector;
-                        c["ConnectionInspectorLogEnabled"] = inspectorLog;
-                        c["ConnectionInspectorUserConfigured"] = true;
-                    });
+                    UpdateConfig(c => (c["ConnectionInspectorEnabled"], c["ConnectionInspectorLogEnabled"], c["ConnectionInspectorUserConfigured"]) =
+                        (inspector, inspectorLog, true));
                     return Ok();
                 case ("POST", "/api/hqplayers/discover"):
                     Discover();
@@ -444,7 +417,7 @@ static class Bridge
                     if (host.Length == 0) return Error(400, "host is required");
                     var reachable = ProbeAsync(host).GetAwaiter().GetResult();
                     lock (Gate)
-                        if (!Choices.Any(c => c.Id.Equals("manual:" + host, StringComparison.OrdinalIgnoreCase)))
+                        if (!Choices.Any(c => NoCase.Equals(c.Id, "manual:" + host)))
                             Choices.Add(new Choice { Id = "manual:" + host, Name = host, Address = host, Local = IsLocal(host), LastSeenUtc = DateTime.UtcNow });
                     Record(host, reachable);
                     Ranking($"manual HQPlayer added: {host}:{HqPort} ({(reachable ? "reachable" : "not reachable")})");
@@ -454,30 +427,25 @@ static class Bridge
                     Choice? chosen;
                     lock (Gate) chosen = Choices.FirstOrDefault(c => c.Id == id);
                     if (chosen is null) return Error(404, "unknown id");
-                    UpdateConfig(c => { c["HqPlayerHost"] = chosen.Address; c["HqPlayerLocal"] = chosen.Local; });
+                    UpdateConfig(c => (c["HqPlayerHost"], c["HqPlayerLocal"]) = (chosen.Address, chosen.Local));
                     lock (Gate) activeId = chosen.Id;
                     Ranking($"HQPlayer selected: {chosen.Id} ({chosen.Address}:{HqPort})");
                     Task.Run(async () => Record(chosen.Address, await ProbeAsync(chosen.Address)));
                     Observe(ReadConfig());
                     return Ok();
-                case ("GET", "/api/logs/diagnostic"):
-                    return (200, "text/plain", LogText("diagnostic.log", "diagnostic", DiagnosticLog(config)));
-                case ("GET", "/api/logs/ranking"):
-                    return (200, "text/plain", LogText("ranking.log", "ranking", RankingLog(config)));
-                case ("GET", "/api/logs/roon"):
-                    return (200, "text/plain", LogText("roon.log", "roon", RoonLog(config)));
-                case ("GET", "/api/raw-status"):
-                    return (200, "text/plain", RawStatus(config));
+                case ("GET", "/api/logs/diagnostic"): return Text(LogText("diagnostic.log", "diagnostic", DiagnosticLog(config)));
+                case ("GET", "/api/logs/ranking"): return Text(LogText("ranking.log", "ranking", RankingLog(config)));
+                case ("GET", "/api/logs/roon"): return Text(LogText("roon.log", "roon", RoonLog(config)));
+                case ("GET", "/api/raw-status"): return Text(RawStatus(config));
                 case ("POST", "/api/shutdown"):
                     shutdown = true;
                     return Ok();
-                default:
-                    return Paths.Contains(path) ? Error(405, "method not allowed") : Error(404, "not found");
+                default: return Paths.Contains(path) ? Error(405, "method not allowed") : Error(404, "not found");
             }
         }
         catch (Exception error)
         {
-            Console.Error.WriteLine($"{method} {path}: {error}");
+            Console.Error.WriteLine($"{method} {path}: {error.GetType().Name}: {error.Message}");
             return Error(500, error.Message);
         }
     }
