@@ -3,7 +3,7 @@
 # so programs started inside it detect and use an address that stays on this machine.
 set -euo pipefail
 ns=$1
-ip netns list | grep -qw "$ns" && exit 0
+[ -e "/var/run/netns/$ns" ] && exit 0
 ip netns add "$ns"
 ip -n "$ns" link set lo up
 ip -n "$ns" link add veth0 type veth peer name veth1
