@@ -188,21 +188,21 @@ public class InstallerCoreTests : IDisposable
     }
 
     /// <summary>The certificate the running Bridge service presents on its HTTPS port.</summary>
-    private static X509Certificate2 ServedCertificate()
+    internal static X509Certificate2 ServedCertificate(string address = ServerIp)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (true)
         {
             try
             {
-                using var client = new TcpClient(ServerIp, 43822);
+                using var client = new TcpClient(address, 43822);
                 X509Certificate2? served = null;
                 using var tls = new SslStream(client.GetStream(), false, (_, certificate, _, _) =>
                 {
                     served = new X509Certificate2(certificate!);
                     return true;
                 });
-                tls.AuthenticateAsClient(ServerIp);
+                tls.AuthenticateAsClient(address);
                 return served!;
             }
             catch (Exception) when (DateTime.UtcNow < deadline)

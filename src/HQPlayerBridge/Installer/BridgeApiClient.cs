@@ -86,8 +86,9 @@ internal sealed class BridgeApiClient : IDisposable
         if (json is not null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         try
         {
-            using var response = await http.SendAsync(request, budget.Token);
-            var body = await response.Content.ReadAsStringAsync();
+            // WaitAsync ends the wait even where the platform's HttpClient does not observe the token.
+            using var response = await http.SendAsync(request, budget.Token).WaitAsync(budget.Token);
+            var body = await response.Content.ReadAsStringAsync().WaitAsync(budget.Token);
             if (!response.IsSuccessStatusCode)
                 throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {body}".Trim());
             return body;

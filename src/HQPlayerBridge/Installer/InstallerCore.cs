@@ -164,12 +164,16 @@ internal static partial class InstallerCore
         DeleteTree(Program.InstallDir);
         if (!deleteData)
             return;
+        // The Bridge's CAs are the recorded one and those exported to the data folder.
+        var authorities = Directory.Exists(Program.DataDir)
+            ? Directory.GetFiles(Program.DataDir, "LanlaRia-HQPlayer-Bridge-CA-*.cer").Select(file => new X509Certificate2(file).Thumbprint).ToList()
+            : [];
+        if (config?.CaCertificateThumbprint is { } recorded) authorities.Add(recorded);
         using (var root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
         {
             root.Open(OpenFlags.ReadWrite);
             foreach (var certificate in root.Certificates.Cast<X509Certificate2>().Where(c =>
-                string.Equals(c.Thumbprint, config?.CaCertificateThumbprint, StringComparison.OrdinalIgnoreCase)
-                || c.Subject == "CN=" + Program.CaDisplayName).ToList())
+                authorities.Contains(c.Thumbprint, StringComparer.OrdinalIgnoreCase)).ToList())
                 root.Remove(certificate);
         }
         if (Directory.Exists(Program.DataDir))

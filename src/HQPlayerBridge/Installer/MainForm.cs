@@ -230,7 +230,8 @@ internal sealed class MainForm : Form
             Loc(connectionInspectorSummary, "○ Status wird geladen …", "○ Loading status …"); connectionInspectorSummary.ForeColor = TextMuted;
             Loc(bridgeTimestampLabel, "Letzter erfolgreicher Kontakt: –", "Last successful contact: –");
             Loc(hqpTimestampLabel, "Letzter erfolgreicher Kontakt: –", "Last successful contact: –");
-            hqpTitleLabel.Text = "HQPlayer"; hqpEndpointLabel.Text = ""; hqpDeviceCombo.SelectedIndex = -1;
+            hqpTitleLabel.Text = "HQPlayer"; hqpEndpointLabel.Text = ""; hqpDeviceCombo.Items.Clear();
+            bridgeEndpointLabel.Text = "";
             UpdateActionButtons();
         };
         autoStartCheck.CheckedChanged += async (_, _) => await AutoStartChangedAsync();

@@ -92,7 +92,12 @@ internal static class SetupDeployment
             {
                 // A different start time means the id now belongs to another process, so there is
                 // nothing to wait for.
+#if MONO
+                // Mono derives StartTime from the uptime clock, so two reads differ by milliseconds.
+                if (Math.Abs(process.StartTime.ToUniversalTime().Ticks - expectedStartTicks) > TimeSpan.TicksPerSecond) return;
+#else
                 if (process.StartTime.ToUniversalTime().Ticks != expectedStartTicks) return;
+#endif
             }
             catch (Exception e) when ((e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
                 && process.HasExited)
