@@ -112,6 +112,10 @@ static class Bridge
     public static void Start()
     {
         var config = ReadConfig();
+        // The configured HQPlayer is a choice from the start, as it was before the restart.
+        var host = Str(config, "HqPlayerHost").Trim();
+        if (host.Length > 0)
+            lock (Gate) Choices.Add(new Choice { Id = "manual:" + host, Name = host, Address = host, Local = IsLocal(host), LastSeenUtc = DateTime.UtcNow });
         Observe(config);
         if (RoonLog(config)) Log("roon.log", $"bridge stand-in {Version} started (instance {InstanceId})");
         new Thread(() => { while (true) { Tick(); Thread.Sleep(5000); } }) { IsBackground = true }.Start();

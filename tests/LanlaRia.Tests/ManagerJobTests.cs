@@ -25,12 +25,6 @@ public sealed class InstalledBridge : IDisposable
     internal static WindowsServiceState State =>
         WindowsServiceProbe.ReadAsync(Program.ServiceName, CancellationToken.None).Result.State;
 
-    internal static string[] Opened()
-    {
-        var log = Path.Combine(Environment.GetEnvironmentVariable("STUBS_STATE")!, "opened.log");
-        return File.Exists(log) ? File.ReadAllLines(log) : [];
-    }
-
     internal static JsonNode Config => JsonNode.Parse(File.ReadAllText(Program.ConfigPath))!;
 
     public void Dispose() => InstallerCore.Uninstall(deleteData: true);
@@ -138,12 +132,9 @@ public class ManagerJobTests(InstalledBridge bridge) : IClassFixture<InstalledBr
             ("roonLogButton", "Bridge Player Log was opened as a text file."),
             ("rawDataButton", "Current raw data was read once and opened as a text file.") })
         {
-            var before = InstalledBridge.Opened().Length;
-            Ui.Field<Button>(form, button).PerformClick();
+            var opened = MaintenanceJobTests.Opens(() => Ui.Field<Button>(form, button).PerformClick());
             Assert.True(Ui.Until(() => Line(form) == line), Line(form));
-            var opened = InstalledBridge.Opened();
-            Assert.Equal(before + 1, opened.Length);
-            Assert.NotEqual("", File.ReadAllText(opened[^1]).Trim());
+            Assert.NotEqual("", File.ReadAllText(opened).Trim());
         }
         InstallerCore.StopServiceForUi();
         Ui.Field<Button>(form, "logButton").PerformClick();
