@@ -80,7 +80,7 @@ public class InstallerCoreTests : IDisposable
     [Fact]
     public void InstallOverAnInstallKeepsConfigAndCaOrStartsAfreshWithANewCa()
     {
-        InstallerCore.InstallOrUpgrade(ServerIp, "hqp.example", true, true);
+        InstallerCore.InstallOrUpgrade(ServerIp, "127.0.0.5", true, true);
         var config = JsonNode.Parse(File.ReadAllText(Program.ConfigPath))!.AsObject();
         config["Favorites"] = new JsonArray("Radio");
         File.WriteAllText(Program.ConfigPath, config.ToJsonString());
@@ -94,7 +94,7 @@ public class InstallerCoreTests : IDisposable
         var kept = InstallerCore.ReadConfig()!;
         Assert.Equal(first.CaCertificateThumbprint, kept.CaCertificateThumbprint);
         Assert.NotEqual(first.CertificateThumbprint, kept.CertificateThumbprint);
-        Assert.Equal("hqp.example", kept.HqPlayerHost);
+        Assert.Equal("127.0.0.5", kept.HqPlayerHost);
         Assert.True(kept.HqPlayerLocal);
         Assert.Equal("Radio", (string?)JsonNode.Parse(File.ReadAllText(Program.ConfigPath))!["Favorites"]![0]);
         Assert.Equal(kept.CertificateThumbprint, ServedCertificate().Thumbprint);
