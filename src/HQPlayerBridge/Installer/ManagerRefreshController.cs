@@ -64,9 +64,8 @@ internal sealed class ManagerRefreshController<T> : IDisposable
     {
         if (disposed) return;
         generation++;
-        var previous = lifetime;
+        lifetime.Cancel();
         lifetime = new CancellationTokenSource();
-        previous.Cancel();
     }
 
     internal void ChangeServer(string target)
