@@ -134,8 +134,14 @@ internal sealed class ConnectionMonitorForm : Form
         Controls.Add(shell);
 
         // RefreshAsync catches its own exceptions, so this async handler never lets a failure
-        // escape onto the UI thread.
-        timer.Tick += async (_, _) => await RefreshAsync();
+        // escape onto the UI thread. The timer pauses while a refresh runs, so a slow request
+        // never overlaps the next one.
+        timer.Tick += async (_, _) =>
+        {
+            timer.Stop();
+            await RefreshAsync();
+            if (!IsDisposed) timer.Start();
+        };
         FormClosed += (_, _) =>
         {
             // The timer belongs to no container, so nothing else would stop or dispose it.
@@ -267,9 +273,10 @@ internal sealed class ConnectionMonitorForm : Form
 
     internal static string FormatDuration(int seconds)
     {
-        // The hh format shows hours from 0 to 23 and drops days. Example: 3725 gives "01:02:05",
-        // and 90000 gives "01:00:00".
-        return TimeSpan.FromSeconds(seconds).ToString(@"hh\:mm\:ss");
+        // Hours count on past 23 instead of dropping days. Example: 3725 gives "01:02:05", and
+        // 90000 gives "25:00:00".
+        var duration = TimeSpan.FromSeconds(seconds);
+        return $"{(int)duration.TotalHours:00}:{duration.Minutes:00}:{duration.Seconds:00}";
     }
 
     /// <summary>
