@@ -321,8 +321,8 @@ internal sealed class CompactManagerSurface : Panel
         int languageWidth = S(72), languageHeight = S(36);
         // The button area is two language buttons side by side plus the gap. At 96 DPI that is
         // 72*2+6 = 150.
-        int controlHeight = languageWidth * 2 + gap;
-        int controlColumn = Math.Max(logoWidth, controlHeight) + spacing;
+        int languageButtonsWidth = languageWidth * 2 + gap;
+        int controlColumn = Math.Max(logoWidth, languageButtonsWidth) + spacing;
         int contentWidth = Math.Max(1, width - 2 * spacing);
         // Below 720 logical pixels the logo, text and buttons stack. Otherwise the text is
         // centered between two equal side columns.
@@ -336,7 +336,7 @@ internal sealed class CompactManagerSurface : Panel
             : S(16) + Math.Max(logoWidth, textHeight);
         int logoY = stacked ? S(8) : (headerHeight - logoWidth) / 2;
         Place(logo, new Rectangle(spacing, logoY, logoWidth, logoWidth));
-        Place(de, new Rectangle(width - spacing - controlHeight, stacked ? S(12) : (headerHeight - languageHeight) / 2, languageWidth, languageHeight));
+        Place(de, new Rectangle(width - spacing - languageButtonsWidth, stacked ? S(12) : (headerHeight - languageHeight) / 2, languageWidth, languageHeight));
         // The "en" button sits at the right edge and shares the "de" button's top.
         Place(en, new Rectangle(width - spacing - languageWidth, de.Top, languageWidth, languageHeight));
         int textX = stacked ? spacing : (width - textWidth) / 2;

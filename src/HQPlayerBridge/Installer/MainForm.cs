@@ -125,18 +125,18 @@ internal sealed class MainForm : Form
         Program.StartupTiming?.Mark("form-shell-created");
 
         // Fields are prefilled from any existing config. A missing config leaves them empty.
-        var c = InstallerCore.ReadConfig();
-        serverIp.Text = c?.AdvertisedAddress?.Trim() ?? "";
-        var safeHqpHost = (c?.HqPlayerHost ?? "").Trim();
+        var config = InstallerCore.ReadConfig();
+        serverIp.Text = config?.AdvertisedAddress?.Trim() ?? "";
+        var configuredHqpHost = (config?.HqPlayerHost ?? "").Trim();
         // A loopback host counts as local even without the HqPlayerLocal flag, so older configs
         // that stored only the address still show the local checkbox.
-        var safeLocal = c?.HqPlayerLocal == true ||
-            safeHqpHost.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
-            safeHqpHost.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-            safeHqpHost.Equals("::1", StringComparison.OrdinalIgnoreCase);
-        localHqpCheck.Checked = safeLocal;
-        hqpHost.Text = safeLocal ? "" : safeHqpHost;
-        hqpHost.Enabled = !safeLocal;
+        var configuredLocal = config?.HqPlayerLocal == true ||
+            configuredHqpHost.Equals("127.0.0.1", StringComparison.OrdinalIgnoreCase) ||
+            configuredHqpHost.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
+            configuredHqpHost.Equals("::1", StringComparison.OrdinalIgnoreCase);
+        localHqpCheck.Checked = configuredLocal;
+        hqpHost.Text = configuredLocal ? "" : configuredHqpHost;
+        hqpHost.Enabled = !configuredLocal;
         installedVersion = InstallerCore.GetInstalledVersion();
         Program.StartupTiming?.Mark("local-config-read");
         installButton.Text = installedVersion is null ? Tr("Installieren", "Install") : Tr("Auf 5.0.3 installieren", "Install 5.0.3");
@@ -629,19 +629,18 @@ internal sealed class MainForm : Form
             ? new ResponsiveStackPanel { BackColor = PanelBg }
             : new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown,
                 WrapContents = false, BackColor = PanelBg, Margin = new Padding(0, 0, 18, 0) };
-        var parent = block;
         var title = titleLabel ?? new Label { AutoSize = true };
         title.AutoSize = true;
         title.ForeColor = TextMuted;
         title.BackColor = PanelBg;
         if (titleLabel is null)
-            parent.Controls.Add(Loc(title, de, en));
+            block.Controls.Add(Loc(title, de, en));
         else
         {
             // A supplied title label keeps a fixed name. Its text is replaced by the HQPlayer name
             // from snapshots, so it is not localized.
             title.Text = de;
-            parent.Controls.Add(title);
+            block.Controls.Add(title);
         }
         Loc(state, "● Status wird geprüft", "● Checking status");
         state.ForeColor = TextMuted;
@@ -655,10 +654,10 @@ internal sealed class MainForm : Form
         timestamp.Margin = new Padding(0, 1, 0, 0);
         timestamp.Font = new Font((SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont).FontFamily, 8.5F, FontStyle.Regular);
         Loc(timestamp, "Letzter erfolgreicher Kontakt: –", "Last successful contact: –");
-        parent.Controls.Add(state);
-        parent.Controls.Add(endpoint);
-        parent.Controls.Add(timestamp);
-        return parent;
+        block.Controls.Add(state);
+        block.Controls.Add(endpoint);
+        block.Controls.Add(timestamp);
+        return block;
     }
 
     private GroupBox SectionGroup(string de, string en) =>
@@ -1577,8 +1576,8 @@ internal sealed class MainForm : Form
         {
             if (uiUpdates.CanApply(key)) ManagerCheckboxState.ApplyConfirmed(check, value);
         }
-        var m = snapshot.Manager;
-        var r = m.Runtime;
+        var manager = snapshot.Manager;
+        var runtime = manager.Runtime;
         // Recorded before bridgeApiConfirmed is set, so the service re-probe at the end runs only
         // on the transition from unconfirmed to confirmed.
         var firstConfirmation = !bridgeApiConfirmed;
@@ -1596,7 +1595,7 @@ internal sealed class MainForm : Form
                 // The Bridge's stored locale wins over the local preference, except while a
                 // language edit is pending. CanApply("language") is false then, so an in-flight
                 // switch is not undone by an older snapshot.
-                if (uiUpdates.CanApply("language") && UiLanguageFile.Normalize(m.LocalePreference?.Locale) is { } normalizedLanguage)
+                if (uiUpdates.CanApply("language") && UiLanguageFile.Normalize(manager.LocalePreference?.Locale) is { } normalizedLanguage)
                 {
                     var acceptedLanguage = normalizedLanguage == "en" ? UiLanguage.En : UiLanguage.De;
                     if (uiLanguage != acceptedLanguage)
@@ -1610,15 +1609,15 @@ internal sealed class MainForm : Form
                 bridgeEndpointLabel.Text = "https://" + target + ":43822";
                 Loc(bridgeStatusLabel, "● Läuft / erreichbar", "● Running / reachable"); bridgeStatusLabel.ForeColor = Green;
                 ContactText(bridgeTimestampLabel, DateTime.Now);
-                hqpTitleLabel.Text = string.IsNullOrWhiteSpace(r.Name) ? "HQPlayer" : r.Name;
-                hqpEndpointLabel.Text = r.Endpoint;
-                var hqState = ManagerStatusPresentation.ClassifyHqPlayer(m);
+                hqpTitleLabel.Text = string.IsNullOrWhiteSpace(runtime.Name) ? "HQPlayer" : runtime.Name;
+                hqpEndpointLabel.Text = runtime.Endpoint;
+                var hqState = ManagerStatusPresentation.ClassifyHqPlayer(manager);
                 if (hqState is ManagerHqPlayerDisplayState.Standby or ManagerHqPlayerDisplayState.Stopping)
                 {
                     // Both power-off states share one display state. The text tells "off" apart
                     // from a shutdown still in progress.
-                    Loc(hqpStatusLabel, m.Power.State == "off" ? "○ Power Off · Standby" : "○ Power wird ausgeschaltet …",
-                        m.Power.State == "off" ? "○ Power Off · Standby" : "○ Power is stopping …");
+                    Loc(hqpStatusLabel, manager.Power.State == "off" ? "○ Power Off · Standby" : "○ Power wird ausgeschaltet …",
+                        manager.Power.State == "off" ? "○ Power Off · Standby" : "○ Power is stopping …");
                     hqpStatusLabel.ForeColor = TextMuted;
                 }
                 else if (hqState == ManagerHqPlayerDisplayState.Starting)
@@ -1641,27 +1640,27 @@ internal sealed class MainForm : Form
                     Loc(hqpStatusLabel, "● Status unbestätigt", "● Status unconfirmed");
                     hqpStatusLabel.ForeColor = Gold;
                 }
-                if (ManagerStatusPresentation.HqPlayerContactUtc(m) is { } hqContact)
+                if (ManagerStatusPresentation.HqPlayerContactUtc(manager) is { } hqContact)
                     ContactText(hqpTimestampLabel, hqContact.ToLocalTime());
                 else Loc(hqpTimestampLabel, "Letzter erfolgreicher Kontakt: –", "Last successful contact: –");
-                ApplyCheck(diagnosticLogCheck, "diagnostic", m.Config.Logs.Diagnostic);
-                ApplyCheck(rankingLogCheck, "ranking", m.Config.Logs.Ranking);
-                ApplyCheck(roonLogCheck, "roonLog", m.Config.Logs.Roon);
-                ApplyCheck(roonCheck, "roon", m.Config.RoonDesiredEnabled);
+                ApplyCheck(diagnosticLogCheck, "diagnostic", manager.Config.Logs.Diagnostic);
+                ApplyCheck(rankingLogCheck, "ranking", manager.Config.Logs.Ranking);
+                ApplyCheck(roonLogCheck, "roonLog", manager.Config.Logs.Roon);
+                ApplyCheck(roonCheck, "roon", manager.Config.RoonDesiredEnabled);
                 ApplyCheck(connectionInspectorEnabled, "connections", snapshot.Enabled);
                 ApplyCheck(connectionInspectorLogEnabled, "connections", snapshot.LogEnabled);
                 // Host fields are overwritten from the snapshot only when the user has no unsaved
                 // admin edit (adminDirty) and no action is running. Otherwise typed input would be
                 // replaced every 2 seconds.
-                if (!busy && !adminDirty) { localHqpCheck.Checked = r.Local; hqpHost.Text = r.Local ? "" : r.Host; hqpHost.Enabled = !r.Local && !uninstallOnly; }
-                ApplyRoonStatus(m);
+                if (!busy && !adminDirty) { localHqpCheck.Checked = runtime.Local; hqpHost.Text = runtime.Local ? "" : runtime.Host; hqpHost.Enabled = !runtime.Local && !uninstallOnly; }
+                ApplyRoonStatus(manager);
                 Loc(connectionInspectorSummary, $"● Normal   Offen: {snapshot.Open}   Neu / 60 s: {snapshot.NewOpen60s}   Peak: {snapshot.PeakOpen}", $"● Normal   Open: {snapshot.Open}   New / 60 s: {snapshot.NewOpen60s}   Peak: {snapshot.PeakOpen}");
                 connectionInspectorSummary.ForeColor = Green;
-                ApplyHqPlayerList(m.HqPlayers);
+                ApplyHqPlayerList(manager.HqPlayers);
                 // Keep this beside the HQPlayer dropdown: show search progress, no-device
                 // results and initialization failures without adding a new dialog when a
                 // target already exists.
-                var discovery = ManagerDiscoveryPresentation.Describe(m);
+                var discovery = ManagerDiscoveryPresentation.Describe(manager);
                 Loc(discoveryStatusLabel, discovery.De, discovery.En);
                 // The label is shown only when there is a discovery message to display.
                 discoveryStatusLabel.Visible = discovery.De.Length > 0;
@@ -1670,7 +1669,7 @@ internal sealed class MainForm : Form
                 // While a search is active or a selection is required, the status line mirrors the
                 // discovery text. discoveryWasActive remembers this, so exactly one final message
                 // is shown when the search ends.
-                if (r.SearchActive || r.SelectionRequired)
+                if (runtime.SearchActive || runtime.SelectionRequired)
                 {
                     if (!busy) Loc(status, discovery.De, discovery.En);
                     discoveryWasActive = true;
@@ -1678,10 +1677,10 @@ internal sealed class MainForm : Form
                 else if (discoveryWasActive && !busy)
                 {
                     if (discovery.Kind == ManagerDiscoveryKind.Connected)
-                        Loc(status, "HQPlayer verbunden · " + r.Endpoint, "HQPlayer connected · " + r.Endpoint);
+                        Loc(status, "HQPlayer verbunden · " + runtime.Endpoint, "HQPlayer connected · " + runtime.Endpoint);
                     else if (discovery.Kind == ManagerDiscoveryKind.Initializing)
                         Loc(status, discovery.De, discovery.En);
-                    else if (m.Power.State is "off" or "stopping")
+                    else if (manager.Power.State is "off" or "stopping")
                         Loc(status, "HQPlayer-Suche beendet · Power Off.", "HQPlayer discovery stopped · Power Off.");
                     else
                     {
