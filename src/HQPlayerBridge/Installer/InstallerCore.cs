@@ -27,7 +27,6 @@ namespace LanlaRia.HQPlayerBridge.Installer;
 /// </summary>
 internal static partial class InstallerCore
 {
-    private const int HttpsPort = 43822;
     private static readonly string CaPfxPath = Path.Combine(Program.DataDir, "bridge-ca.pfx");
     private static readonly string ServerPfxPath = Path.Combine(Program.DataDir, "bridge-server.pfx");
     private static readonly TimeSpan ToolTimeout = TimeSpan.FromSeconds(30);
@@ -128,7 +127,7 @@ internal static partial class InstallerCore
 
         Netsh(true, "delete", "rule", "name=" + Program.FirewallRule);
         Netsh(false, "add", "rule", "name=" + Program.FirewallRule, "dir=in", "action=allow", "protocol=TCP",
-            "localport=" + HttpsPort, "profile=any");
+            "localport=" + BridgeApiClient.Port, "profile=any");
         Netsh(true, "delete", "rule", "name=" + Program.BenchmarkSignalFirewallRule);
 
         var exists = !Says(Sc(true, "query", Program.ServiceName), "1060");

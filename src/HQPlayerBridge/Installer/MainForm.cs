@@ -98,8 +98,8 @@ internal sealed class MainForm : Form
         // The window title and initial size depend on the mode. Uninstall-only mode uses a shorter
         // window.
         Text = managerMode ? "LanlaRia HQPlayer Bridge Manager 5.0.3" : "LanlaRia HQPlayer Bridge Setup 5.0.3";
-        Width = managerMode && !uninstallOnly ? 1320 : 800;
-        Height = uninstallOnly ? 560 : managerMode ? 680 : 820;
+        Width = managerMode && !uninstallOnly ? CompactManagerGeometry.PreferredWidth : 800;
+        Height = uninstallOnly ? 560 : managerMode ? CompactManagerGeometry.PreferredHeight : 820;
         if (managerMode && !uninstallOnly)
         {
             AutoScaleDimensions = new SizeF(96F, 96F);
@@ -692,18 +692,18 @@ internal sealed class MainForm : Form
             if (managerTitleBar is not null) managerTitleBar.Height = titleHeight;
             Rectangle bounds = DesktopWindowLayout.InitialBounds(
                 Screen.FromPoint(Cursor.Position).WorkingArea, DeviceDpi,
-                new Size(1320, 680), new Size(640, 420));
+                new Size(CompactManagerGeometry.PreferredWidth, CompactManagerGeometry.PreferredHeight), new Size(640, 420));
             // The initial height comes from measuring the content at the chosen width. Without a
-            // manager surface, 680 logical pixels are scaled for the current DPI.
+            // manager surface, the preferred height is scaled for the current DPI.
             int initialContentHeight = managerSurface?.MeasureInitialContentHeight(
                 Math.Max(1, bounds.Width - Padding.Horizontal))
-                ?? DesktopWindowLayout.Scale(680, DeviceDpi);
+                ?? DesktopWindowLayout.Scale(CompactManagerGeometry.PreferredHeight, DeviceDpi);
             // Converts device pixels back to 96-DPI units, with DPI floored at 96. For example,
             // 1020 px content plus a 51 px title bar and 12 px padding at 144 DPI gives 1083 × 96
             // / 144 = 722.
             int requiredDipHeight = (int)Math.Ceiling(
                 (initialContentHeight + titleHeight + Padding.Vertical) * 96d / Math.Max(96, DeviceDpi));
-            NativeWindowTheme.ApplyInitialBounds(this, new Size(1320, requiredDipHeight), new Size(640, 420));
+            NativeWindowTheme.ApplyInitialBounds(this, new Size(CompactManagerGeometry.PreferredWidth, requiredDipHeight), new Size(640, 420));
             PerformLayout();
             managerSurface?.PerformLayout();
             Program.StartupTiming?.Mark("initial-layout-complete");
@@ -1140,7 +1140,7 @@ internal sealed class MainForm : Form
             {
                 var helperDir = Path.Combine(Path.GetTempPath(), "LanlaRia-HQPlayer-Bridge");
                 var helper = await Task.Run(() => SetupDeployment.PrepareRepair(
-                    Program.SetupExe, "5.0.3", helperDir));
+                    Program.SetupExe, Program.Version, helperDir));
                 var info = new ProcessStartInfo(helper)
                 {
                     UseShellExecute = true,
@@ -1541,7 +1541,7 @@ internal sealed class MainForm : Form
     private Task RefreshServiceStateAsync() =>
         IsDisposed || uninstallOnly
             ? Task.CompletedTask
-            : serviceRefresh.RequestAsync("LanlaRiaHQPlayerBridge");
+            : serviceRefresh.RequestAsync(Program.ServiceName);
 
     private void InvalidateServiceState()
     {
@@ -1606,7 +1606,7 @@ internal sealed class MainForm : Form
                         LanguagePreference.Save(acceptedLanguage);
                     }
                 }
-                bridgeEndpointLabel.Text = "https://" + target + ":43822";
+                bridgeEndpointLabel.Text = "https://" + target + ":" + BridgeApiClient.Port;
                 Loc(bridgeStatusLabel, "● Läuft / erreichbar", "● Running / reachable"); bridgeStatusLabel.ForeColor = Green;
                 ContactText(bridgeTimestampLabel, DateTime.Now);
                 hqpTitleLabel.Text = string.IsNullOrWhiteSpace(runtime.Name) ? "HQPlayer" : runtime.Name;
